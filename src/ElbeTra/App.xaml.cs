@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace GameLauncher
+{
+    public partial class App : Application
+    {
+    }
+}

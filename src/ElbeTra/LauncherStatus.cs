@@ -1,0 +1,11 @@
+namespace GameLauncher
+{
+    internal enum LauncherStatus
+    {
+        Checking,
+        Ready,
+        Failed,
+        DownloadingGame,
+        DownloadingUpdate
+    }
+}
