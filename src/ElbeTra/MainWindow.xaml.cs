@@ -1457,6 +1457,7 @@ namespace GameLauncher
                         break;
                     case "clear":
                     case "clear()":
+                        _terminalWindow?.Clear();
                         _terminalWindow?.WriteLine("Terminal cleared by command");
                         break;
                     case "help":

@@ -31,6 +31,12 @@ namespace GameLauncher.Utils
             }));
         }
 
+        public void Clear()
+        {
+            // Queued like WriteLine, so that lines written before it are cleared too.
+            Dispatcher.BeginInvoke(new Action(() => OutputText.Clear()));
+        }
+
         private void CommandInput_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.Enter && !string.IsNullOrWhiteSpace(CommandInput.Text))
