@@ -722,6 +722,7 @@ namespace GameLauncher
                     {
                         await DownloadAndInstallFile("misc", "", totalSize, downloadedSize); // misc.zip doesn't have a version key
                     }
+                    downloadedSize += await GetFileSize(fileName);
                 }
 
                 _dotAnimationTimer.Stop();
