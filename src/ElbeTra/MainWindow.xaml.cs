@@ -882,23 +882,24 @@ namespace GameLauncher
 
                 await _downloadHandler.DownloadFile(fileName, localFilePath, totalSize, downloadedSize);
 
+                if (fileType == "clientExe" || fileType == "misc")
+                {
+                    var extractPath = _gamePath;
+                    System.IO.Compression.ZipFile.ExtractToDirectory(localFilePath, extractPath, overwriteFiles: true);
+                    System.IO.File.Delete(localFilePath);
+                }
+
                 // Update version info in version.json (misc has no version key, dataFiles/clientExe do)
                 if (fileType != "misc")
                 {
                     UpdateVersionInFile(fileType, newVersion);
-                }
-
-                if (fileType == "clientExe" || fileType == "misc")
-                {
-                    var extractPath = _gamePath;
-                    System.IO.Compression.ZipFile.ExtractToDirectory(localFilePath, extractPath);
-                    System.IO.File.Delete(localFilePath);
                 }
             }
             catch (Exception ex)
             {
                 LogError($"Failed to download {fileDisplayName}: {ex.Message}");
                 UpdateStatus("Download failed");
+                throw;
             }
         }
 
