@@ -212,7 +212,7 @@ namespace GameLauncher
                                 }
                                 else
                                 {
-                                    TerminalLog($"Error cleaning ElbeTra subfolder on first launch after {5} retries: {ex.Message}");
+                                    TerminalLog($"Error cleaning ElbeTra subfolder on first launch after 5 retries: {ex.Message}");
                                 }
                             }
                         }
@@ -290,7 +290,7 @@ namespace GameLauncher
                                 }
                                 else
                                 {
-                                    TerminalLog($"Error cleaning game folder on first launch after {5} retries: {ex.Message}");
+                                    TerminalLog($"Error cleaning game folder on first launch after 5 retries: {ex.Message}");
                                 }
                             }
                         }
