@@ -884,8 +884,7 @@ namespace GameLauncher
 
                 if (fileType == "clientExe" || fileType == "misc")
                 {
-                    var extractPath = _gamePath;
-                    System.IO.Compression.ZipFile.ExtractToDirectory(localFilePath, extractPath, overwriteFiles: true);
+                    System.IO.Compression.ZipFile.ExtractToDirectory(localFilePath, _gamePath, overwriteFiles: true);
                     System.IO.File.Delete(localFilePath);
                 }
 
