@@ -1514,7 +1514,7 @@ namespace GameLauncher
             TerminalLog("==========================");
         }
 
-        private async void ShowStatus()
+        private void ShowStatus()
         {
             TerminalLog("=== Launcher Status ===");
             TerminalLog($"Current Status: {_status}");
